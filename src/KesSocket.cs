@@ -1,0 +1,243 @@
+using System;
+using System.Diagnostics;
+using System.Net.Sockets;
+using System.Text;
+
+namespace Welnemex
+{
+    namespace KesSocket
+    {
+        public abstract class KesSocket
+        {
+            #region Properties
+            protected Socket _socket;
+            #endregion Properties
+
+            #region Constructor
+            public KesSocket()
+            {
+            }
+
+            public KesSocket(Socket socket)
+            {
+                _socket = socket;
+            }
+            #endregion
+
+            #region Properties
+            public string Name { get; set; }
+            public string LocalIpAddress
+            {
+                get
+                {
+                    if (_socket == null)
+                    {
+                        return string.Empty;
+                    }
+                    return _socket.LocalEndPoint.ToString();
+                }
+            }
+            
+            public bool IsConnected
+            {
+                get
+                {
+                    return IsSocketConnected();
+                }
+            }
+            #endregion Properties
+
+            #region Events
+            public delegate void ReadEventHandler(object sender, ReadEventArgs args);
+            public event EventHandler CloseEvent;
+            public event ReadEventHandler ReadEvent;
+            #endregion Events   
+
+            #region Public methods
+            #region Instance routines
+
+            public void Close()
+            {
+                try
+                {
+                    if (_socket != null)
+                    {
+                        _socket.Shutdown(SocketShutdown.Both);
+                        _socket.Close(5000);
+                    }
+                }
+                catch(Exception)
+                {
+                }
+                finally 
+                {
+                    _socket = null;
+                }
+            }
+            [Conditional("DEBUG")]
+            internal void TraceMessage(string format, params object[] args)
+            {
+                if (string.IsNullOrEmpty(format))
+                {
+                    return;
+                }
+                string dt = DateTime.Now.ToString("yyyyMMdd : HH:mm:ss");
+                string message = String.Format(format, args);
+                Trace.TraceInformation(dt + " : " + message);
+            }
+            #endregion
+            #endregion Public methods
+
+            #region Private routines
+            private bool IsSocketConnected()
+            {
+                if (_socket == null)
+                {
+                    return false;
+                }
+                return !((_socket.Poll(5, SelectMode.SelectRead) & _socket.Available == 0));
+            }
+
+            private void OnClose()
+            {
+                CloseEvent?.Invoke(this, EventArgs.Empty);
+            }
+
+            private void OnRead(string message)
+            {
+                ReadEvent?.Invoke(this, new ReadEventArgs(message));
+            }
+
+            protected void ReceiveCallback(IAsyncResult ar)
+            {
+                KesReceiveState state = ar.AsyncState as KesReceiveState;
+                Socket socket = state.socket;
+                if (socket.Connected)
+                {
+                    try
+                    {
+                        int num = socket.EndReceive(ar);
+                        if (num > 0)
+                        {
+                            int num2 = KesSocketConstants.BUFFER_SIZE;
+                            int num3 = -1;
+                            if (state.readOffset == -1)
+                            {
+                                num2 = BitConverter.ToInt32(state.sizeBuffer, 0);
+                                if (num2 < 0)
+                                {
+                                    Close();
+                                    OnClose();
+                                    return;
+                                }
+                                state.readBuffer = new byte[Math.Min(num2, KesSocketConstants.BUFFER_SIZE)];
+                                state.readOffset = 0;
+                            }
+                            else
+                            {
+                                num2 = BitConverter.ToInt32(state.sizeBuffer, 0);
+                                state.readOffset += num;
+                                num3 = num2 - state.readOffset;
+                                if(state.readOffset == num2)
+                                {
+                                    string message = Encoding.GetEncoding(1252).GetString(state.readBuffer, 0, num2);
+                                    OnRead(message);
+                                    state.Dispose();
+                                    state = new KesReceiveState(socket);
+                                }
+                                else if (state.readOffset == state.readBuffer.Length)
+                                {
+                                    byte[] grown = new byte[(int)Math.Min((long)num2, 2L * state.readBuffer.Length)];
+                                    Buffer.BlockCopy(state.readBuffer, 0, grown, 0, state.readOffset);
+                                    state.readBuffer = grown;
+                                }
+                            }
+                            if (state.readBuffer == null)
+                            {
+                                state.socket.BeginReceive(state.sizeBuffer, 0, state.sizeBuffer.Length, 0, new AsyncCallback(ReceiveCallback), state);
+                            }
+                            else
+                            {
+                                int num4 = ((KesSocketConstants.BUFFER_SIZE > num2) ? num2 : KesSocketConstants.BUFFER_SIZE);
+                                num4 = ((num3 > 0 && num4 > num3) ? num3 : num4);
+                                num4 = Math.Min(num4, state.readBuffer.Length - state.readOffset);
+                                state.socket.BeginReceive(state.readBuffer, state.readOffset, num4, 0, new AsyncCallback(ReceiveCallback), state);
+                            }
+                        }
+                        return;
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                        return;
+                    }
+                    catch (SocketException ex)
+                    {
+                        if (ex.ErrorCode == 10054)
+                        {
+                            // Connection forcibly closed by remote end.
+                            OnClose();
+                            return;
+                        }
+                        if (ex.ErrorCode == 10053)
+                        {
+                            // Connection aborted by the local host.
+                            OnClose();
+                            return;
+                        }
+                        throw;
+                    }
+                }
+            }
+
+            public void SendData(string data)
+            {
+                data = data.Trim();
+                if (!data.EndsWith(KesSocketConstants.MSG_DELIM_END.ToString()))
+                {
+                    data += KesSocketConstants.MSG_DELIM_END;
+                }
+                byte[] encBuffer = Encoding.GetEncoding(1252).GetBytes(data);
+                Send(encBuffer);
+            }
+
+            private void Send(byte[] data)
+            {
+                try
+                {
+                    byte[] datalen = BitConverter.GetBytes(data.Length);
+                    KesSendState state = new KesSendState()
+                    {
+                        socket = _socket,
+                        data = data
+                    };
+                    _socket.BeginSend(datalen, 0, datalen.Length, 0, new AsyncCallback(SendCallback), state);
+                }
+                catch (Exception)
+                {
+                }
+            }
+
+            private void SendCallback(IAsyncResult ar)
+            {
+                try
+                {
+                    KesSendState state = ar.AsyncState as KesSendState;
+                    state.socket.EndSend(ar);
+                    if (!state.sent)
+                    {
+                        state.sent = true;
+                        state.socket.BeginSend(state.data, 0, state.data.Length, 0, new AsyncCallback(SendCallback), state);
+                    }
+                    else
+                    {
+                        state.Dispose();
+                    }
+                }
+                catch (Exception)
+                {
+                }
+            }
+            #endregion Private routines
+        }
+    }
+}
