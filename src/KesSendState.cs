@@ -9,7 +9,6 @@ namespace Welnemex
         {
             public Socket socket;
             public byte[] data;
-            public bool sent;
 
             public void Dispose()
             {

@@ -208,9 +208,11 @@ namespace Welnemex
                     KesSendState state = new KesSendState()
                     {
                         socket = _socket,
-                        data = data
+                        data = new byte[datalen.Length + data.Length]
                     };
-                    _socket.BeginSend(datalen, 0, datalen.Length, 0, new AsyncCallback(SendCallback), state);
+                    Buffer.BlockCopy(datalen, 0, state.data, 0, datalen.Length);
+                    Buffer.BlockCopy(data, 0, state.data, datalen.Length, data.Length);
+                    _socket.BeginSend(state.data, 0, state.data.Length, 0, new AsyncCallback(SendCallback), state);
                 }
                 catch (Exception)
                 {
@@ -223,15 +225,7 @@ namespace Welnemex
                 {
                     KesSendState state = ar.AsyncState as KesSendState;
                     state.socket.EndSend(ar);
-                    if (!state.sent)
-                    {
-                        state.sent = true;
-                        state.socket.BeginSend(state.data, 0, state.data.Length, 0, new AsyncCallback(SendCallback), state);
-                    }
-                    else
-                    {
-                        state.Dispose();
-                    }
+                    state.Dispose();
                 }
                 catch (Exception)
                 {

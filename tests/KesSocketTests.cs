@@ -88,6 +88,20 @@ namespace Welnemex
                 Take(_accepted).SendData("\tà bientôt ¦ °  ");
                 Assert.Equal("à bientôt ¦ °»", Take(clientReads));
             }
+
+            [Fact]
+            public void MessagesSentInALoopArriveWholeAndInOrder()
+            {
+                KesClientSocket client = Connect();
+                for (int i = 0; i < 200; i++)
+                {
+                    client.SendData("m" + i + new string('x', i % 3 * KesSocketConstants.BUFFER_SIZE));
+                }
+                for (int i = 0; i < 200; i++)
+                {
+                    Assert.Equal("m" + i + new string('x', i % 3 * KesSocketConstants.BUFFER_SIZE) + "»", Take(_serverReads));
+                }
+            }
         }
     }
 }
