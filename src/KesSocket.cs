@@ -172,6 +172,11 @@ namespace Welnemex
                     }
                     catch (SocketException ex)
                     {
+                        if (ex.ErrorCode == 10004)
+                        {
+                            // Receive interrupted by a local close.
+                            return;
+                        }
                         if (ex.ErrorCode == 10054)
                         {
                             // Connection forcibly closed by remote end.

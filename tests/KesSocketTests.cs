@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -102,6 +103,57 @@ namespace Welnemex
                     Assert.Equal("m" + i + new string('x', i % 3 * KesSocketConstants.BUFFER_SIZE) + "»", Take(_serverReads));
                 }
             }
+
+            #region Closing
+            [Fact]
+            public void CloseWithAReceivePendingLeavesTheProcessRunning()
+            {
+                // The test host forgives an exception that escapes a thread-pool callback; a process of its own,
+                // running Main below, ends on it.
+                string path = new Uri(typeof(KesSocketTests).Assembly.CodeBase).LocalPath;
+                Process closing = Process.Start(new ProcessStartInfo("mono", "\"" + path + "\"") { UseShellExecute = false });
+                Assert.True(closing.WaitForExit(60000));
+                Assert.Equal(0, closing.ExitCode);
+            }
+
+            public static void Main()
+            {
+                _nextPort += 1000;  // clear of the ports that the test host listens on
+                KesSocketTests test = new KesSocketTests();
+                for (int i = 0; i < 100; i++)
+                {
+                    KesClientSocket client = test.Connect();
+                    Take(test._accepted);
+                    client.Close();
+                    Assert.False(client.IsConnected);
+
+                    test.Connect();
+                    KesServerSocket accepted = Take(test._accepted);
+                    accepted.Close();
+                    Assert.False(accepted.IsConnected);
+                }
+                Thread.Sleep(500);
+            }
+
+            [Fact]
+            public void PeerDroppingTheConnectionRaisesCloseEvent()
+            {
+                Socket raw = ConnectRaw();
+                KesServerSocket accepted = Take(_accepted);
+                raw.LingerState = new LingerOption(true, 0);
+                raw.Close();
+                Assert.Same(accepted, Take(_serverCloses));
+            }
+
+            [Fact]
+            public void NegativeLengthRaisesCloseEvent()
+            {
+                Socket raw = ConnectRaw();
+                KesServerSocket accepted = Take(_accepted);
+                raw.Send(BitConverter.GetBytes(-1));
+                Assert.Same(accepted, Take(_serverCloses));
+            }
+            #endregion
         }
     }
 }
