@@ -22,6 +22,7 @@ namespace Welnemex
                 {
                     IPEndPoint remoteEP = new IPEndPoint(IPAddress.IPv6Any, ServerPort);
                     remoteEP.Address = IPAddress.Parse(ServerIpAddress);
+                    Close();
                     _socket = new Socket(AddressFamily.InterNetworkV6, SocketType.Stream, ProtocolType.Tcp);
                     _socket.NoDelay = true;
                     _socket.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, false);

@@ -11,6 +11,7 @@ namespace Welnemex
             public byte[] sizeBuffer = new byte[KesSocketConstants.DATA_SIZE_INFO_SIZE];
             public byte[] readBuffer;
             public int readOffset = -1;
+            public int sizeOffset;
 
             public KesReceiveState(Socket socket)
             {

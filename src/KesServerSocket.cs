@@ -17,7 +17,7 @@ namespace Welnemex
 
             public event AcceptEventHandler AcceptEvent;
             public delegate void AcceptEventHandler(object sender, AcceptEventArgs args);
-            public static ManualResetEvent sig = new ManualResetEvent(false);
+            public ManualResetEvent sig = new ManualResetEvent(false);
             #endregion
 
             #region Constructor
@@ -49,10 +49,10 @@ namespace Welnemex
                 _socket = new Socket(AddressFamily.InterNetworkV6, SocketType.Stream, ProtocolType.Tcp);
                 _socket.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, false);
                 _socket.NoDelay = true;
+                _socket.Bind(remoteEP);
+                _socket.Listen(100);
                 try
                 {
-                    _socket.Bind(remoteEP);
-                    _socket.Listen(100);
                     while (true)
                     {
                         sig.Reset();
@@ -76,7 +76,19 @@ namespace Welnemex
             private void AcceptCallback(IAsyncResult ar)
             {
                 sig.Set();
-                Socket inSocket = (ar.AsyncState as Socket).EndAccept(ar);
+                Socket inSocket;
+                try
+                {
+                    inSocket = (ar.AsyncState as Socket).EndAccept(ar);
+                }
+                catch (ObjectDisposedException)
+                {
+                    return;
+                }
+                catch (SocketException)
+                {
+                    return;
+                }
                 KesServerSocket socket = new KesServerSocket(inSocket);
                 OnAccept(socket);
             }

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 
 namespace Welnemex
 {
@@ -11,6 +12,7 @@ namespace Welnemex
         {
             #region Properties
             protected Socket _socket;
+            private int _sending;
             #endregion Properties
 
             #region Constructor
@@ -58,12 +60,12 @@ namespace Welnemex
 
             public void Close()
             {
+                SpinWait.SpinUntil(() => _sending <= 0, 5000);
                 try
                 {
                     if (_socket != null)
                     {
                         _socket.Shutdown(SocketShutdown.Both);
-                        _socket.Close(5000);
                     }
                 }
                 catch(Exception)
@@ -71,6 +73,7 @@ namespace Welnemex
                 }
                 finally 
                 {
+                    _socket?.Close(5000);
                     _socket = null;
                 }
             }
@@ -123,6 +126,12 @@ namespace Welnemex
                             int num3 = -1;
                             if (state.readOffset == -1)
                             {
+                                state.sizeOffset += num;
+                                if (state.sizeOffset < state.sizeBuffer.Length)
+                                {
+                                    state.socket.BeginReceive(state.sizeBuffer, state.sizeOffset, state.sizeBuffer.Length - state.sizeOffset, 0, new AsyncCallback(ReceiveCallback), state);
+                                    return;
+                                }
                                 num2 = BitConverter.ToInt32(state.sizeBuffer, 0);
                                 if (num2 < 0)
                                 {
@@ -164,6 +173,12 @@ namespace Welnemex
                                 state.socket.BeginReceive(state.readBuffer, state.readOffset, num4, 0, new AsyncCallback(ReceiveCallback), state);
                             }
                         }
+                        else
+                        {
+                            // Connection closed by remote end.
+                            Close();
+                            OnClose();
+                        }
                         return;
                     }
                     catch (ObjectDisposedException)
@@ -189,7 +204,7 @@ namespace Welnemex
                             OnClose();
                             return;
                         }
-                        throw;
+                        OnClose();
                     }
                 }
             }
@@ -218,6 +233,7 @@ namespace Welnemex
                     Buffer.BlockCopy(datalen, 0, state.data, 0, datalen.Length);
                     Buffer.BlockCopy(data, 0, state.data, datalen.Length, data.Length);
                     _socket.BeginSend(state.data, 0, state.data.Length, 0, new AsyncCallback(SendCallback), state);
+                    Interlocked.Increment(ref _sending);
                 }
                 catch (Exception)
                 {
@@ -226,6 +242,7 @@ namespace Welnemex
 
             private void SendCallback(IAsyncResult ar)
             {
+                Interlocked.Decrement(ref _sending);
                 try
                 {
                     KesSendState state = ar.AsyncState as KesSendState;

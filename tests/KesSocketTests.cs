@@ -18,19 +18,22 @@ namespace Welnemex
             private readonly BlockingCollection<KesServerSocket> _accepted = new BlockingCollection<KesServerSocket>();
             private readonly BlockingCollection<string> _serverReads = new BlockingCollection<string>();
             private readonly BlockingCollection<object> _serverCloses = new BlockingCollection<object>();
+            private readonly KesServerSocket _server;
+            private readonly Thread _listener;
 
             public KesSocketTests()
             {
-                // A listener is never stopped, so each test listens on a port of its own.
-                KesServerSocket server = new KesServerSocket(_port);
-                server.AcceptEvent += (sender, args) =>
+                // Each test listens on a port of its own.
+                _server = new KesServerSocket(_port);
+                _server.AcceptEvent += (sender, args) =>
                 {
                     args.KSocket.ReadEvent += (s, a) => _serverReads.Add(a.Message);
                     args.KSocket.CloseEvent += (s, a) => _serverCloses.Add(s);
                     args.KSocket.StartReceiving();
                     _accepted.Add(args.KSocket);
                 };
-                new Thread(server.StartListening) { IsBackground = true }.Start();
+                _listener = new Thread(_server.StartListening) { IsBackground = true };
+                _listener.Start();
             }
 
             private static T Take<T>(BlockingCollection<T> items)
@@ -104,9 +107,36 @@ namespace Welnemex
                 }
             }
 
+            [Fact]
+            public void LengthSplitAcrossReadsStillFramesTheMessage()
+            {
+                Socket raw = ConnectRaw();
+                Take(_accepted);
+                raw.Send(BitConverter.GetBytes(3), 0, 1, SocketFlags.None);
+                Thread.Sleep(200);
+                raw.Send(new byte[] { 0, 0, 0, (byte)'a', (byte)'b', 0xBB });
+                Assert.Equal("ab»", Take(_serverReads));
+            }
+
+            [Fact]
+            public void MessageSentRightBeforeCloseArrives()
+            {
+                KesClientSocket client = Connect();
+                client.SendData("last");
+                client.Close();
+                Assert.Equal("last»", Take(_serverReads));
+            }
+
+            [Fact]
+            public void ListeningOnAPortInUseThrows()
+            {
+                Connect();
+                Assert.Throws<SocketException>(() => new KesServerSocket(_port).StartListening());
+            }
+
             #region Closing
             [Fact]
-            public void CloseWithAReceivePendingLeavesTheProcessRunning()
+            public void CloseWithAReceiveOrAcceptPendingLeavesTheProcessRunning()
             {
                 // The test host forgives an exception that escapes a thread-pool callback; a process of its own,
                 // running Main below, ends on it.
@@ -132,15 +162,19 @@ namespace Welnemex
                     accepted.Close();
                     Assert.False(accepted.IsConnected);
                 }
+                test._server.Close();
+                Assert.True(test._listener.Join(5000));
                 Thread.Sleep(500);
             }
 
-            [Fact]
-            public void PeerDroppingTheConnectionRaisesCloseEvent()
+            [Theory]
+            [InlineData(true)]
+            [InlineData(false)]
+            public void PeerDroppingTheConnectionRaisesCloseEvent(bool reset)
             {
                 Socket raw = ConnectRaw();
                 KesServerSocket accepted = Take(_accepted);
-                raw.LingerState = new LingerOption(true, 0);
+                raw.LingerState = new LingerOption(reset, 0);
                 raw.Close();
                 Assert.Same(accepted, Take(_serverCloses));
             }
