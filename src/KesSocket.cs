@@ -98,7 +98,7 @@ namespace Welnemex
                 {
                     return false;
                 }
-                return !((_socket.Poll(5, SelectMode.SelectRead) & _socket.Available == 0));
+                return !(_socket.Poll(5, SelectMode.SelectRead) & _socket.Available == 0);
             }
 
             private void OnClose()
@@ -119,44 +119,44 @@ namespace Welnemex
                 {
                     try
                     {
-                        int num = socket.EndReceive(ar);
-                        if (num > 0)
+                        int received = socket.EndReceive(ar);
+                        if (received > 0)
                         {
-                            int num2 = KesSocketConstants.BUFFER_SIZE;
-                            int num3 = -1;
+                            int messageSize = KesSocketConstants.BUFFER_SIZE;
+                            int remaining = -1;
                             if (state.readOffset == -1)
                             {
-                                state.sizeOffset += num;
+                                state.sizeOffset += received;
                                 if (state.sizeOffset < state.sizeBuffer.Length)
                                 {
                                     state.socket.BeginReceive(state.sizeBuffer, state.sizeOffset, state.sizeBuffer.Length - state.sizeOffset, 0, new AsyncCallback(ReceiveCallback), state);
                                     return;
                                 }
-                                num2 = BitConverter.ToInt32(state.sizeBuffer, 0);
-                                if (num2 < 0)
+                                messageSize = BitConverter.ToInt32(state.sizeBuffer, 0);
+                                if (messageSize < 0)
                                 {
                                     Close();
                                     OnClose();
                                     return;
                                 }
-                                state.readBuffer = new byte[Math.Min(num2, KesSocketConstants.BUFFER_SIZE)];
+                                state.readBuffer = new byte[Math.Min(messageSize, KesSocketConstants.BUFFER_SIZE)];
                                 state.readOffset = 0;
                             }
                             else
                             {
-                                num2 = BitConverter.ToInt32(state.sizeBuffer, 0);
-                                state.readOffset += num;
-                                num3 = num2 - state.readOffset;
-                                if(state.readOffset == num2)
+                                messageSize = BitConverter.ToInt32(state.sizeBuffer, 0);
+                                state.readOffset += received;
+                                remaining = messageSize - state.readOffset;
+                                if(state.readOffset == messageSize)
                                 {
-                                    string message = Encoding.GetEncoding(1252).GetString(state.readBuffer, 0, num2);
+                                    string message = Encoding.GetEncoding(1252).GetString(state.readBuffer, 0, messageSize);
                                     OnRead(message);
                                     state.Dispose();
                                     state = new KesReceiveState(socket);
                                 }
                                 else if (state.readOffset == state.readBuffer.Length)
                                 {
-                                    byte[] grown = new byte[(int)Math.Min((long)num2, 2L * state.readBuffer.Length)];
+                                    byte[] grown = new byte[(int)Math.Min((long)messageSize, 2L * state.readBuffer.Length)];
                                     Buffer.BlockCopy(state.readBuffer, 0, grown, 0, state.readOffset);
                                     state.readBuffer = grown;
                                 }
@@ -167,10 +167,10 @@ namespace Welnemex
                             }
                             else
                             {
-                                int num4 = ((KesSocketConstants.BUFFER_SIZE > num2) ? num2 : KesSocketConstants.BUFFER_SIZE);
-                                num4 = ((num3 > 0 && num4 > num3) ? num3 : num4);
-                                num4 = Math.Min(num4, state.readBuffer.Length - state.readOffset);
-                                state.socket.BeginReceive(state.readBuffer, state.readOffset, num4, 0, new AsyncCallback(ReceiveCallback), state);
+                                int readSize = (KesSocketConstants.BUFFER_SIZE > messageSize) ? messageSize : KesSocketConstants.BUFFER_SIZE;
+                                readSize = (remaining > 0 && readSize > remaining) ? remaining : readSize;
+                                readSize = Math.Min(readSize, state.readBuffer.Length - state.readOffset);
+                                state.socket.BeginReceive(state.readBuffer, state.readOffset, readSize, 0, new AsyncCallback(ReceiveCallback), state);
                             }
                         }
                         else
