@@ -187,18 +187,18 @@ namespace Welnemex
                     }
                     catch (SocketException ex)
                     {
-                        if (ex.ErrorCode == 10004)
+                        if (ex.SocketErrorCode == SocketError.Interrupted)
                         {
                             // Receive interrupted by a local close.
                             return;
                         }
-                        if (ex.ErrorCode == 10054)
+                        if (ex.SocketErrorCode == SocketError.ConnectionReset)
                         {
                             // Connection forcibly closed by remote end.
                             OnClose();
                             return;
                         }
-                        if (ex.ErrorCode == 10053)
+                        if (ex.SocketErrorCode == SocketError.ConnectionAborted)
                         {
                             // Connection aborted by the local host.
                             OnClose();
