@@ -43,13 +43,13 @@ namespace Welnemex
             #region Public routines
             public void StartListening()
             {
-                IPAddress iPAddress = Dns.GetHostEntry(Dns.GetHostName()).AddressList[0];
-                IPEndPoint remoteEP = new IPEndPoint(IPAddress.IPv6Any, _port);
+                IPAddress hostAddress = Dns.GetHostEntry(Dns.GetHostName()).AddressList[0];
+                IPEndPoint localEP = new IPEndPoint(IPAddress.IPv6Any, _port);
                 
                 _socket = new Socket(AddressFamily.InterNetworkV6, SocketType.Stream, ProtocolType.Tcp);
                 _socket.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, false);
                 _socket.NoDelay = true;
-                _socket.Bind(remoteEP);
+                _socket.Bind(localEP);
                 _socket.Listen(100);
                 try
                 {
